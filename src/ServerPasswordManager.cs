@@ -142,7 +142,7 @@ public static class ServerPasswordManager
     {
         foreach (string id in ids.AllIdentifiers)
         {
-            entry = _savedServers.FirstOrDefault(e => SameId(e.ServerKey, id));
+            entry = FindByKey(id)!;
             matchedKey = id;
             if (entry != null) return true;
         }
