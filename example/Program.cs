@@ -31,7 +31,6 @@ public class Host
     {
         string[] words = line.Trim().Split(' ', 2);
         string rest = words.Length > 1 ? words[1] : "";
-        var dialog = ZNet.instance?.m_passwordDialog;
         switch (words[0])
         {
             case "server" when rest.Split(' ', 3) is { Length: 3 } server:
@@ -50,9 +49,9 @@ public class Host
                 _menu.m_joinServer = new ServerJoinData(rest);
                 _menu.JoinServer();
                 break;
-            case "password" when dialog != null && dialog.gameObject.activeSelf:
-                dialog.GetComponentInChildren<GuiInputField>()!.text = rest;
-                dialog.gameObject.SetActive(false);
+            case "password" when OpenPasswordField() is { } field:
+                field.text = rest;
+                field.gameObject.SetActive(false);
                 ZNet.instance!.OnPasswordEntered(rest);
                 break;
             case "leave" when Game.instance != null:
@@ -99,6 +98,10 @@ public class Host
         if (ZNet.instance != null) Object.Destroy(ZNet.instance.gameObject);
     }
 
+    /// <summary>The password dialog's field, while the dialog is open.</summary>
+    private static GuiInputField? OpenPasswordField() =>
+        ZNet.instance?.m_passwordDialog is { } dialog && dialog.gameObject.activeSelf ? dialog.GetComponentInChildren<GuiInputField>() : null;
+
     private void Frame()
     {
         _plugin.SendMessage("Update");
@@ -109,10 +112,9 @@ public class Host
         GUI.ClickedLabel = null;
         GUI.TypedText = null;
 
-        var dialog = ZNet.instance?.m_passwordDialog;
         var error = _menu.m_connectionFailedError;
         string shown = $"[Screen] connection: {(ZNet.instance != null ? ZNet.GetConnectionStatus() : "none")}"
-            + $", password dialog: {(dialog != null && dialog.gameObject.activeSelf ? $"open \"{dialog.GetComponentInChildren<GuiInputField>()!.text}\"" : "closed")}"
+            + $", password dialog: {(OpenPasswordField() is { } field ? $"open \"{field.text}\"" : "closed")}"
             + $", console: {(Console.instance!.m_chatWindow.gameObject.activeSelf ? "open" : "closed")}"
             + (error.gameObject.activeSelf ? $"\n[Error] {error.text}" : "");
         if (shown != _shown) System.Console.WriteLine(shown);
