@@ -66,9 +66,11 @@ public class Host
                 break;
             case "click":
                 GUI.ClickedLabel = rest;
+                Event.current = new Event { type = EventType.MouseUp };
                 break;
             case "type":
                 GUI.TypedText = rest;
+                Event.current = new Event { type = EventType.KeyDown };
                 break;
             case "paste":
                 System.Console.WriteLine($"Clipboard: {GUIUtility.systemCopyBuffer}");
@@ -102,10 +104,21 @@ public class Host
     private static GuiInputField? OpenPasswordField() =>
         ZNet.instance?.m_passwordDialog is { } dialog && dialog.gameObject.activeSelf ? dialog.GetComponentInChildren<GuiInputField>() : null;
 
+    private void OnGUI(Event guiEvent)
+    {
+        Event.current = new Event { type = EventType.Layout };
+        _plugin.SendMessage("OnGUI");
+        Event.current = guiEvent;
+        _plugin.SendMessage("OnGUI");
+    }
+
     private void Frame()
     {
         _plugin.SendMessage("Update");
-        _plugin.SendMessage("OnGUI");
+        // As in Unity, each event's OnGUI pass follows a Layout pass: the frame's key or mouse
+        // event, if any, then Repaint.
+        if (Event.current.type != EventType.Repaint) OnGUI(Event.current);
+        OnGUI(new Event());
         Game.instance?.Update();
         Input.KeysDown.Clear();
         Event.current = new Event();

@@ -98,9 +98,11 @@ public static class PasswordManagerGui
         if (!string.IsNullOrEmpty(_statusMessage))
         {
             // Unscaled time keeps the countdown running when the game's timescale is slowed or
-            // paused. The timer only advances while the window is drawn.
-            _statusMessageTimer -= Time.unscaledDeltaTime;
-            if (_statusMessageTimer <= 0f)
+            // paused. The timer only advances while the window is drawn, once a frame in its
+            // Repaint pass, and the message goes in a Layout pass, so every pass of a frame draws
+            // the controls that its Layout pass planned.
+            if (Event.current.type == EventType.Repaint) _statusMessageTimer -= Time.unscaledDeltaTime;
+            if (_statusMessageTimer <= 0f && Event.current.type == EventType.Layout)
             {
                 _statusMessage = "";
             }
@@ -130,8 +132,11 @@ public static class PasswordManagerGui
         // Search/Filter Bar
         GUILayout.BeginHorizontal();
         GUILayout.Label("Search:", GUILayout.Width(50f));
+        // The Clear button and the list follow the filter that this frame's Layout pass saw, so
+        // typing or clearing changes them from the next frame.
+        string shownFilter = _filterText;
         _filterText = GUILayout.TextField(_filterText);
-        if (!string.IsNullOrEmpty(_filterText) && GUILayout.Button("Clear", GUILayout.Width(50f)))
+        if (!string.IsNullOrEmpty(shownFilter) && GUILayout.Button("Clear", GUILayout.Width(50f)))
         {
             _filterText = "";
         }
@@ -144,12 +149,12 @@ public static class PasswordManagerGui
 
         // A whitespace-only filter shows every entry, even though the Clear button still appears
         // for it.
-        if (!string.IsNullOrWhiteSpace(_filterText))
+        if (!string.IsNullOrWhiteSpace(shownFilter))
         {
             saved = saved.Where(s =>
-                (!string.IsNullOrEmpty(s.ServerName) && s.ServerName.IndexOf(_filterText, StringComparison.OrdinalIgnoreCase) >= 0) ||
-                (!string.IsNullOrEmpty(s.ServerKey) && s.ServerKey.IndexOf(_filterText, StringComparison.OrdinalIgnoreCase) >= 0) ||
-                (s.Aliases != null && s.Aliases.Any(a => a.IndexOf(_filterText, StringComparison.OrdinalIgnoreCase) >= 0))
+                (!string.IsNullOrEmpty(s.ServerName) && s.ServerName.IndexOf(shownFilter, StringComparison.OrdinalIgnoreCase) >= 0) ||
+                (!string.IsNullOrEmpty(s.ServerKey) && s.ServerKey.IndexOf(shownFilter, StringComparison.OrdinalIgnoreCase) >= 0) ||
+                (s.Aliases != null && s.Aliases.Any(a => a.IndexOf(shownFilter, StringComparison.OrdinalIgnoreCase) >= 0))
             ).ToList();
         }
 

@@ -1,5 +1,7 @@
 // Stand-in for the Unity engine, without rendering: game objects and components, input set by the
-// host for each frame, and IMGUI as a text screen that prints one line for each control drawn.
+// host for each frame, and IMGUI as a text screen that prints one line for each control repainted. As
+// in Unity, a Layout pass plans the GUILayout groups and controls, and the event pass after it must
+// draw what was planned; an exception in a message is logged and the frame goes on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,9 +45,18 @@ namespace UnityEngine
             foreach (var component in Components.ToList()) Call(component, methodName);
         }
 
-        internal void Call(Component component, string methodName) =>
-            component.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
-                ?.Invoke(component, null);
+        internal void Call(Component component, string methodName)
+        {
+            try
+            {
+                component.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
+                    ?.Invoke(component, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                System.Console.WriteLine($"[Exception] {e.InnerException!.GetType().Name}: {e.InnerException.Message}");
+            }
+        }
     }
 
     public class Component : Object
@@ -118,7 +129,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => KeysDown.Contains(key);
     }
 
-    public enum EventType { Repaint, KeyDown, Used }
+    public enum EventType { Layout, Repaint, KeyDown, MouseUp, Used }
 
     public class Event
     {
@@ -157,7 +168,8 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
-            System.Console.WriteLine($"=== {text} ===");
+            GUILayout.BeginWindow();
+            Print($"=== {text} ===");
             func(id);
             return clientRect;
         }
@@ -165,10 +177,18 @@ namespace UnityEngine
         public static void DragWindow(Rect position) { }
         public static bool Button(Rect position, string text) => Clicked($"[{text}]", text);
 
+        /// <summary>Only the pass of a key or mouse event takes clicks and typing, and only the Repaint pass prints.</summary>
+        internal static bool InputPass => Event.current.type is not (EventType.Layout or EventType.Repaint);
+
+        internal static void Print(string line)
+        {
+            if (Event.current.type == EventType.Repaint) System.Console.WriteLine(line);
+        }
+
         internal static bool Clicked(string line, string label)
         {
-            System.Console.WriteLine(line);
-            if (ClickedLabel != label) return false;
+            Print(line);
+            if (!InputPass || ClickedLabel != label) return false;
             ClickedLabel = null;
             return true;
         }
@@ -176,28 +196,88 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static void EndScrollView() { }
-        public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
+        /// <summary>A layout group: its entries are the groups and controls (null) that the Layout pass planned in it.</summary>
+        private class Group
+        {
+            public readonly List<Group?> Entries = new();
+            public int Cursor;
+        }
+
+        private static Group _window = new();
+        private static readonly Stack<Group> _groups = new();
+
+        internal static void BeginWindow()
+        {
+            if (Event.current.type == EventType.Layout) _window = new Group();
+            _window.Cursor = 0;
+            _groups.Clear();
+            _groups.Push(_window);
+        }
+
+        /// <summary>Plans the next entry in the Layout pass, and takes the planned one in the event pass.</summary>
+        private static Group? Next(bool group)
+        {
+            Group current = _groups.Peek();
+            if (Event.current.type == EventType.Layout)
+            {
+                Group? planned = group ? new Group() : null;
+                current.Entries.Add(planned);
+                return planned;
+            }
+            if (current.Cursor >= current.Entries.Count)
+                throw new ArgumentException($"Getting control {current.Cursor}'s position in a group with only {current.Entries.Count} controls when doing {Event.current.type}");
+            Group? next = current.Entries[current.Cursor++];
+            if (group && next == null) throw new ArgumentException($"GUILayout: Mismatched LayoutGroup.{Event.current.type}");
+            if (next != null) next.Cursor = 0;
+            return next;
+        }
+
+        private static void Begin() => _groups.Push(Next(true)!);
+        private static void End() => _groups.Pop();
+
+        public static void BeginVertical(params GUILayoutOption[] options) => Begin();
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Begin();
+        public static void EndVertical() => End();
+        public static void BeginHorizontal(params GUILayoutOption[] options) => Begin();
+        public static void EndHorizontal() => End();
+
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
+        {
+            Begin();
+            return scrollPosition;
+        }
+
+        public static void EndScrollView() => End();
+        public static void Space(float pixels) => Next(false);
+        public static void FlexibleSpace() => Next(false);
         public static GUILayoutOption Width(float width) => new();
         public static GUILayoutOption Height(float height) => new();
         public static GUILayoutOption ExpandWidth(bool expand) => new();
-        public static void Label(string text, params GUILayoutOption[] options) => System.Console.WriteLine(text);
-        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked($"[{text}]", text);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) =>
-            GUI.Clicked($"[{(value ? "x" : " ")}] {text}", text) ? !value : value;
+
+        public static void Label(string text, params GUILayoutOption[] options)
+        {
+            Next(false);
+            GUI.Print(text);
+        }
+
+        public static bool Button(string text, params GUILayoutOption[] options)
+        {
+            Next(false);
+            return GUI.Clicked($"[{text}]", text);
+        }
+
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
+        {
+            Next(false);
+            return GUI.Clicked($"[{(value ? "x" : " ")}] {text}", text) ? !value : value;
+        }
 
         public static string TextField(string text, params GUILayoutOption[] options)
         {
-            string typed = GUI.TypedText ?? text;
-            GUI.TypedText = null;
-            System.Console.WriteLine($"|{typed}|");
+            Next(false);
+            string typed = GUI.InputPass ? GUI.TypedText ?? text : text;
+            if (GUI.InputPass) GUI.TypedText = null;
+            GUI.Print($"|{typed}|");
             return typed;
         }
     }

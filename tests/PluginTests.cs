@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using AutoServerPassword;
 using Xunit;
@@ -48,6 +49,7 @@ public class PluginTests : IDisposable
     {
         _host?.Quit();
         PasswordManagerGui.Visible = false;
+        UnityEngine.Time.unscaledDeltaTime = 1f / 60f;
         MultiBackendMatchmaking.Servers.Clear();
         Directory.Delete(_config, true);
     }
@@ -150,13 +152,18 @@ public class PluginTests : IDisposable
         string filtered = Play("type bet");
         Assert.Contains("Beta", filtered);
         Assert.DoesNotContain("Alpha", filtered);
+        Assert.DoesNotContain("[Exception]", filtered);
         Assert.Contains("Removed saved password for Beta.", Play("click Delete", "frame"));
-        Play("type ", "click Clear All");
+        Assert.DoesNotContain("[Exception]", Play("type ", "click Clear All"));
         Assert.Contains("Alpha", File.ReadAllText(SavedFile));
         Play("click CONFIRM CLEAR?");
         Assert.Equal("[]", File.ReadAllText(SavedFile));
         Saved("secret");
         Assert.Matches("Reloaded passwords from disk.(.|\n)*My World", Play("click Reload", "frame"));
+        UnityEngine.Time.unscaledDeltaTime = 0.25f;
+        Assert.Contains("Password copied to clipboard!", Play("click Copy"));
+        Assert.DoesNotContain("[Exception]", Play(Enumerable.Repeat("frame", 15).ToArray()));
+        Assert.DoesNotContain("Password copied", Play("frame"));
         Assert.DoesNotContain("===", Play("key F7", "frame"));
     }
 
