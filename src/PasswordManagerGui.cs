@@ -132,8 +132,8 @@ public static class PasswordManagerGui
         // Search/Filter Bar
         GUILayout.BeginHorizontal();
         GUILayout.Label("Search:", GUILayout.Width(50f));
-        // The Clear button and the list follow the filter that this frame's Layout pass saw, so
-        // typing or clearing changes them from the next frame.
+        // The Clear button and the list follow the filter that this pass's Layout pass saw, so
+        // typing or clearing changes them from the next Layout pass.
         string shownFilter = _filterText;
         _filterText = GUILayout.TextField(_filterText);
         if (!string.IsNullOrEmpty(shownFilter) && GUILayout.Button("Clear", GUILayout.Width(50f)))
