@@ -17,7 +17,7 @@ public class Plugin : BaseUnityPlugin
     public const string PluginVersion = "1.0.2";
 
     internal static Plugin Instance { get; private set; } = null!;
-    internal static new ManualLogSource Log { get; private set; } = null!;
+    internal static ManualLogSource Log { get; private set; } = null!;
     internal static Harmony Harmony { get; private set; } = null!;
 
     /// <summary>
